@@ -10,7 +10,7 @@ using System.IO;
 using MySql.Data.MySqlClient;
 using System.Text.RegularExpressions;
 using Renci.SshNet.Common;
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 using System.Security.Cryptography;
 
 namespace VetLabUtils
@@ -19,7 +19,7 @@ namespace VetLabUtils
     {
         public static string extrachars = "ÄäÀàÁáÂâÃãÅåǍǎĄąĂăÆæĀāÇçĆćĈĉČčĎđĐďðÈèÉéÊêËëĚěĘęĖėĒēĜĝĢģĞğĤĥÌìÍíÎîÏïıĪīĮįĴĵĶķĹĺĻļŁłĽľÑñŃńŇňŅņÖöÒòÓóÔôÕõŐőØøŒœŔŕŘřẞßŚśŜŝŞşŠšȘșŤťŢţÞþȚțÜüÙùÚúÛûŰűŨũŲųŮůŪūŴŵÝýŸÿŶŷŹźŽžŻż";
         public static string extracharsBase = "AaAaAaAaAaAaAaAaAaAaAaCcCcCcCcDdDddEeEeEeEeEeEeEeEeGgGgGgHhIiIiIiIiiIiIiJjKkLlLlLlLlNnNnNnNnOoOoOoOoOoOoOoOoRrRrSsSsSsSsSsSsTtTtTtTtUuUuUuUuUuUuUuUuUuWwYyYyYyZzZzZz";
-        public static Dictionary<string, MigraDoc.DocumentObjectModel.Color> colorDictionary = new Dictionary<string, Color>()
+        public static Dictionary<string, MigraDocCore.DocumentObjectModel.Color> colorDictionary = new Dictionary<string, Color>()
         {
             { "red", Color.FromCmyk(0,67,80,2) },
             { "green", Color.FromCmyk(100,0,100,20) },
