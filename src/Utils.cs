@@ -64,14 +64,14 @@ namespace VetLabUtils
         public static String saveSupply = Path.Combine(localAppData, supplyEtxBase + "_save");
         private static string sqlusername = "SQL_USER_PLACEHOLDER";
         private static string sqlpasswd = "SQL_PASSWORD_PLACEHOLDER";
-        private static string sqlhost = "203.0.113.10";
+        private static string sqlhost = Environment.GetEnvironmentVariable("VETLAB_HOST") ?? "203.0.113.10";
         private static string sqldb = "kuponok";
         //SQL connections            
         public static MySqlConnectionStringBuilder conn_string = new MySqlConnectionStringBuilder();
         public static MySqlConnection myConnection = new MySqlConnection();
         private static string sftpusername = "SFTP_USER_PLACEHOLDER";
         private static string sftppasswd = "SFTP_PASSWORD_PLACEHOLDER";
-        private static string sftphost = "203.0.113.10";
+        private static string sftphost = Environment.GetEnvironmentVariable("VETLAB_HOST") ?? "203.0.113.10";
         private static int sftpport = 22;
         private static Renci.SshNet.SftpClient sftp = new Renci.SshNet.SftpClient(sftphost, sftpport, sftpusername, sftppasswd);
         public static Dictionary<string, string> FajokSzotara = new Dictionary<string, string> { { "1", "dog" } };
