@@ -359,7 +359,7 @@ namespace VetLabUtils
             };
             if (ofd.ShowDialog() == DialogResult.OK)
             {
-                using (var outfile = new StreamWriter(File.OpenWrite(ofd.FileName),System.Text.Encoding.UTF8))
+                using (var outfile = new StreamWriter(File.Create(ofd.FileName),System.Text.Encoding.UTF8))
                 {
                     outfile.Write(supplyFileLines);
                 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace VetLabUtils.Tests
@@ -86,5 +87,14 @@ namespace VetLabUtils.Tests
             Assert.Equal(new[] { "Fatal error" }, Dialogs.Answer(() => Utils.ProcessSupply(false), Dialogs.Ok));
         }
 
+        [Fact]
+        public void ExportsOverLongerFile()
+        {
+            string csv = Path.Combine(Path.GetDirectoryName(Utils.supplyEtx), "tests.csv");
+            File.WriteAllText(csv, Supply.List + Supply.List);
+            Assert.Equal(new[] { "Save As", "Save", "" },
+                Dialogs.Answer(() => Utils.ExportTestList("MDR1\tÁllat"), Dialogs.SaveAs(csv), Dialogs.Ok, Dialogs.Ok));
+            Assert.Equal(Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes("MDR1\tÁllat")), File.ReadAllBytes(csv));
+        }
     }
 }
