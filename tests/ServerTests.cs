@@ -80,7 +80,7 @@ namespace VetLabUtils.Tests
             OnServer(sftp =>
             {
                 Assert.Equal(new[] { "goofyversion_1.2.3_staff_4.5.6_tests_20261213120000", "kutyasupply.etx" }, Files(sftp));
-                //SSH.NET 2020's ReadAllText can give a deleted file's bytes here: DownloadFile reads the file as it is
+                //SSH.NET 2020.0.2's ReadAllText gave the bytes of the deleted file here; DownloadFile reads the new one
                 MemoryStream uploaded = new MemoryStream();
                 sftp.DownloadFile("kutyasupply.etx", uploaded);
                 Assert.Equal(File.ReadAllBytes(Utils.supplyEtx), uploaded.ToArray());

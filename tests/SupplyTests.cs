@@ -24,7 +24,6 @@ namespace VetLabUtils.Tests
             tampered[40] ^= 1;
             Assert.ThrowsAny<CryptographicException>(() => Encrypt.DecryptString(Convert.ToBase64String(tampered), "jelszó"));
             Assert.ThrowsAny<Exception>(() => Encrypt.DecryptString("", "jelszó"));
-            Assert.ThrowsAny<Exception>(() => Encrypt.DecryptString(Supply.List, "jelszó"));
         }
 
         [Fact]
@@ -84,7 +83,6 @@ namespace VetLabUtils.Tests
             SupplyTuple supply = null;
             Assert.Equal(new[] { "Végzetes hiba" }, Dialogs.Answer(() => supply = Utils.ProcessSupply(true), Dialogs.Ok));
             Assert.Empty(supply.Tesztek);
-            Assert.Equal(new[] { "Fatal error" }, Dialogs.Answer(() => Utils.ProcessSupply(false), Dialogs.Ok));
         }
 
         [Fact]

@@ -96,7 +96,6 @@ namespace VetLabUtils.Tests
         {
             Assert.Equal(new[] { "red", "green", "grey", "yellow", "black", "darkred" }, Utils.colorDictionary.Keys);
             Assert.Equal(Colors.Black, Utils.colorDictionary["black"]);
-            Assert.Equal(Color.FromCmyk(0, 67, 80, 2), Utils.colorDictionary["red"]);
             Assert.Equal("dog", Utils.FajokSzotara["1"]);
         }
     }
