@@ -12,7 +12,7 @@ using Xunit;
 namespace VetLabUtils.Tests
 {
     //against the servers that servers.sh starts on this machine (VETLAB_HOST=127.0.0.1)
-    public class ServerTests
+    public class ServerTests : IDisposable
     {
         //the SFTP client that Utils holds
         static readonly FieldInfo sftpField = typeof(Utils).GetField("sftp", BindingFlags.NonPublic | BindingFlags.Static);
@@ -39,8 +39,8 @@ namespace VetLabUtils.Tests
             }
         }
 
-        //the download/ folder then holds the marker, kutyasupply.etx with the given text, and the other files given by name and text
-        static void Arrange(string marker, string supply, params string[] nameThenText)
+        //the download/ folder then holds only the files given by name and text
+        static void Arrange(params string[] nameThenText)
         {
             OnServer(sftp =>
             {
@@ -48,12 +48,17 @@ namespace VetLabUtils.Tests
                 {
                     sftp.DeleteFile(name);
                 }
-                string[] files = new[] { marker, "", "kutyasupply.etx", supply }.Concat(nameThenText).ToArray();
-                for (int i = 0; i < files.Length; i += 2)
+                for (int i = 0; i < nameThenText.Length; i += 2)
                 {
-                    sftp.UploadFile(new MemoryStream(Encoding.UTF8.GetBytes(files[i + 1])), files[i]);
+                    sftp.UploadFile(new MemoryStream(Encoding.UTF8.GetBytes(nameThenText[i + 1])), nameThenText[i]);
                 }
             });
+        }
+
+        //leaves download/ as servers.sh makes it
+        public void Dispose()
+        {
+            Arrange("kutyasupply.etx", "");
         }
 
         static List<string> Files(SftpClient sftp)
@@ -75,7 +80,7 @@ namespace VetLabUtils.Tests
         [Fact]
         public void UploadsSupplyWithNewStamp()
         {
-            Arrange("goofyversion_1.2.3_staff_4.5.6_tests_20260101000000", "old");
+            Arrange("goofyversion_1.2.3_staff_4.5.6_tests_20260101000000", "", "kutyasupply.etx", "old");
             Assert.Empty(Dialogs.Answer(() => Utils.UploadToSFTP("20261213120000")));
             OnServer(sftp =>
             {
@@ -122,7 +127,7 @@ namespace VetLabUtils.Tests
         public void OffersAndDownloadsNewerTestList()
         {
             string newList = Encrypt.EncryptString(Supply.List.Replace("2026-12-01", "2026-12-24"), Utils.supplyJelszo);
-            Arrange("goofyversion_1.0_staff_1.0_tests_20261224000000", newList);
+            Arrange("goofyversion_1.0_staff_1.0_tests_20261224000000", "", "kutyasupply.etx", newList);
             string oldList = File.ReadAllText(Utils.supplyEtx);
             bool result = false;
             Assert.Equal(new[] { "Új tesztlista" }, Dialogs.Answer(() => result = Utils.CheckNewVersion(new[] { 1, 0 }), Dialogs.Ok));
