@@ -496,7 +496,10 @@ namespace VetLabUtils
                                 }
                                 try
                                 {
-                                    File.Delete(fileName);
+                                    if (!retval) //only the started installer: after a failed start the user installs the download by hand
+                                    {
+                                        File.Delete(fileName);
+                                    }
                                 }
                                 catch
                                 {

@@ -115,12 +115,12 @@ namespace VetLabUtils.Tests
             string installer = Path.Combine(Path.GetDirectoryName(Utils.supplyEtx), "VetLabMegrendelo_Installer.exe");
             string downloaded = null;
             bool result = false;
-            //the download is no program, so it can't be started: the user is told so, and the program goes on
+            //the download is no program, so it can't be started: the user is told so, the download stays, and the program goes on
             Assert.Equal(new[] { "New version", "Save As", "Error" }, Dialogs.Answer(() => result = Utils.CheckNewVersion(new[] { 9, 0 }, false, true),
                 Dialogs.Ok, Dialogs.SaveAs(installer), form => { downloaded = File.ReadAllText(installer); Dialogs.Ok(form); }));
             Assert.Equal("installer", downloaded);
             Assert.True(result);
-            Assert.False(File.Exists(installer));
+            Assert.True(File.Exists(installer));
         }
 
         [Fact]
