@@ -401,11 +401,12 @@ namespace VetLabUtils
                 }
                 //supply upload
                 Renci.SshNet.Sftp.SftpFileAttributes supplyAttributes = sftp.GetAttributes(supplyEtxBase);
-                sftp.DeleteFile(supplyEtxBase);
                 using (FileStream fs = new FileStream(supplyEtx, FileMode.Open))
                 {
-                    sftp.UploadFile(fs, supplyEtxBase);
+                    sftp.UploadFile(fs, supplyEtxBase + "_new");
                 }
+                sftp.DeleteFile(supplyEtxBase);
+                sftp.RenameFile(supplyEtxBase + "_new", supplyEtxBase);
                 sftp.SetAttributes(supplyEtxBase, supplyAttributes);
                 sftp.Disconnect();
                 File.Delete(versiofileString);
