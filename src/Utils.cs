@@ -370,6 +370,7 @@ namespace VetLabUtils
         //SFTP upload: overwriting the goofyversion file and the supply
         public static void UploadToSFTP(string datumbelyegzo)
         {
+            string versiofileString = null;
             try
             {
                 sftp.Connect();
@@ -387,7 +388,7 @@ namespace VetLabUtils
                         verziostringDeletableGoofy = fajl;
                     }
                 }
-                string versiofileString = "goofyversion_" + verziostringCURRENT + "_staff_" + verziostringCURRENT2 + "_tests_" + datumbelyegzo; //for legacy reasons
+                versiofileString = "goofyversion_" + verziostringCURRENT + "_staff_" + verziostringCURRENT2 + "_tests_" + datumbelyegzo; //for legacy reasons
                 File.Create(versiofileString).Dispose();
 
                 using (FileStream fs = new FileStream(versiofileString, FileMode.Open))
@@ -413,6 +414,11 @@ namespace VetLabUtils
             }
             catch
             {
+                sftp.Disconnect();
+                if (File.Exists(versiofileString))
+                {
+                    File.Delete(versiofileString);
+                }
                 MessageBox.Show("A feltöltés során hiba történt. Valószínűleg nem működik a netkapcsolat. Amennyiben mégis van internet, jelezd a hibát a programozónak.", "Hiba", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -533,7 +539,7 @@ namespace VetLabUtils
             }
             catch
             {
-
+                sftp.Disconnect();
             }
             return retval;
         }
@@ -558,6 +564,7 @@ namespace VetLabUtils
             }
             catch
             {
+                sftp.Disconnect();
             }
         }
 
