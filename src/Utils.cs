@@ -396,7 +396,7 @@ namespace VetLabUtils
                     sftp.UploadFile(fs, versiofileString, true);
                 }
                 //Forcing goofy to accept great new update process
-                if (verziostringDeletableGoofy != null)
+                if (verziostringDeletableGoofy != null && verziostringDeletableGoofy.Name != versiofileString)
                 {
                     sftp.Delete(verziostringDeletableGoofy.Name);
                 }

@@ -90,6 +90,9 @@ namespace VetLabUtils.Tests
                 sftp.DownloadFile("kutyasupply.etx", uploaded);
                 Assert.Equal(File.ReadAllBytes(Utils.supplyEtx), uploaded.ToArray());
             });
+            //published again with the same stamp, the marker stays
+            Assert.Empty(Dialogs.Answer(() => Utils.UploadToSFTP("20261213120000")));
+            OnServer(sftp => Assert.Equal(new[] { "goofyversion_1.2.3_staff_4.5.6_tests_20261213120000", "kutyasupply.etx" }, Files(sftp)));
         }
 
         [Fact]
