@@ -116,14 +116,12 @@ namespace VetLabUtils.Tests
         {
             Arrange("goofyversion_9.1_staff_1.0_tests_20000101000000", "", "VetLabMegrendelo_Installer.exe", "installer");
             string installer = Path.Combine(Path.GetDirectoryName(Utils.supplyEtx), "VetLabMegrendelo_Installer.exe");
-            string downloaded = null;
             bool result = false;
             //the download is no program, so it can't be started: the user is told so, the download stays, and the program goes on
             Assert.Equal(new[] { "New version", "Save As", "Error" }, Dialogs.Answer(() => result = Utils.CheckNewVersion(new[] { 9, 0 }, false, true),
-                Dialogs.Ok, Dialogs.SaveAs(installer), form => { downloaded = File.ReadAllText(installer); Dialogs.Ok(form); }));
-            Assert.Equal("installer", downloaded);
+                Dialogs.Ok, Dialogs.SaveAs(installer), Dialogs.Ok));
             Assert.True(result);
-            Assert.True(File.Exists(installer));
+            Assert.Equal("installer", File.ReadAllText(installer));
         }
 
         [Fact]
