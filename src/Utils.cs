@@ -325,19 +325,19 @@ namespace VetLabUtils
         private static DateTime GetDateTimeFromSupply(string supplyEtx, string jelszo)
         {
             String beolvasSTR = File.ReadAllText(supplyEtx); //ha olvashatatlan, akkor Raise -> 0
-            String kutyaallisSTR = Encrypt.DecryptString(beolvasSTR, jelszo);
-            kutyaallisSTR = kutyaallisSTR.Replace("\r", "");
-            String[] splitResult = kutyaallisSTR.Split('\n');
+            String decryptedSTR = Encrypt.DecryptString(beolvasSTR, jelszo);
+            decryptedSTR = decryptedSTR.Replace("\r", "");
+            String[] splitResult = decryptedSTR.Split('\n');
             bool regionTagEncountered = false;
-            foreach (String siralt_sor in splitResult)
+            foreach (String line in splitResult)
             {
-                if (siralt_sor.StartsWith("#region DÁTUM"))
+                if (line.StartsWith("#region DÁTUM"))
                 {
                     regionTagEncountered = true;
                 }
                 else if (regionTagEncountered)
                 {
-                    return DateTime.ParseExact(siralt_sor, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    return DateTime.ParseExact(line, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 }
             }
             return DateTime.MinValue;
@@ -584,8 +584,8 @@ namespace VetLabUtils
             Dictionary<string, string> extranotes = new Dictionary<string, string>(); //supply content
             Dictionary<string, List<string>> geno = new Dictionary<string, List<string>>(); ;
             Dictionary<string, Klub> allClubs = new Dictionary<string, Klub>(); ;
-            Dictionary<string, List<Interpretation>> siralt_tanacsok = new Dictionary<string, List<Interpretation>>();
-            Dictionary<string, Country> staught_country = new Dictionary<string, Country>();
+            Dictionary<string, List<Interpretation>> interpretations = new Dictionary<string, List<Interpretation>>();
+            Dictionary<string, Country> countries = new Dictionary<string, Country>();
             Dictionary<string, List<string>> Range_dict = new Dictionary<string, List<string>>();
             int maxKlubszam = 0;
             List<HeaderFooterString> header_table_data = new List<HeaderFooterString>();
@@ -593,114 +593,114 @@ namespace VetLabUtils
             
             foreach (String sor in splitResult)
             {
-                String siralt_sor = sor.Trim();
-                if (siralt_sor.StartsWith("#region"))
+                String trimmedLine = sor.Trim();
+                if (trimmedLine.StartsWith("#region"))
                 {
-                    region = siralt_sor.Replace("#region ", "");
+                    region = trimmedLine.Replace("#region ", "");
                     continue;
                 }
-                else if (siralt_sor.StartsWith("#section"))
+                else if (trimmedLine.StartsWith("#section"))
                 {
-                    section = siralt_sor.Replace("#section ", "");
+                    section = trimmedLine.Replace("#section ", "");
                     continue;
                 }
-                else if (siralt_sor.StartsWith("#endregion") || siralt_sor.StartsWith("#endsection") || siralt_sor == "")
+                else if (trimmedLine.StartsWith("#endregion") || trimmedLine.StartsWith("#endsection") || trimmedLine == "")
                 {
                     continue;
                 }
-                List<string> lines = siralt_sor.Split('\t').ToList();
+                List<string> columns = trimmedLine.Split('\t').ToList();
                 switch (region)
                 {
                     case "DÁTUM":
-                        creationDate = DateTime.ParseExact(siralt_sor, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                        creationDate = DateTime.ParseExact(trimmedLine, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                         break;
                     case "TESZTEK":
                         {
-                            GenetikaiTeszt newtest = new GenetikaiTeszt(lines);
+                            GenetikaiTeszt newtest = new GenetikaiTeszt(columns);
                             date_sensitive_tests[newtest.rovid] = newtest; //rovid = test key
                         }
                         break;
                     case "KLUBOK":
                         {
-                            Klub club = new Klub(lines);
+                            Klub club = new Klub(columns);
                             allClubs[club.key] = club;
                         }
                         break;
                     case "MAXKLUBSZAM":
                         {
-                            int.TryParse(siralt_sor, out maxKlubszam);
+                            int.TryParse(trimmedLine, out maxKlubszam);
                         }
                         break;
                     case "EXTRA_NOTES":
                         {
-                            lines.AddRange(new string[] { "", "" });
-                            extranotes[lines[0]] = lines[1];
+                            columns.AddRange(new string[] { "", "" });
+                            extranotes[columns[0]] = columns[1];
                         }
                         break;
                     case "GENOTYPES":
                         {
-                            lines.AddRange(new string[] { "", "" });
-                            geno[lines[0]] = lines[1].Split(',').ToList();
+                            columns.AddRange(new string[] { "", "" });
+                            geno[columns[0]] = columns[1].Split(',').ToList();
                         }
                         break;
                     case "INTERPRETATION":
                         {
-                            if (!siralt_tanacsok.ContainsKey(section))
+                            if (!interpretations.ContainsKey(section))
                             {
-                                siralt_tanacsok[section] = new List<Interpretation>();
+                                interpretations[section] = new List<Interpretation>();
                             }
-                            siralt_tanacsok[section].Add(new Interpretation(lines));
+                            interpretations[section].Add(new Interpretation(columns));
                         }
                         break;
                     case "TESZTEK_LEGACY":
                         {
-                            GenetikaiTeszt newtest = new GenetikaiTeszt(lines);
+                            GenetikaiTeszt newtest = new GenetikaiTeszt(columns);
                             date_insensitive_tests[newtest.rovid] = newtest;
                         }
                         break;
                     case "ORSZÁG":
                         {
-                            Country newCountry = new Country(lines);
-                            staught_country[newCountry.code] = newCountry;
+                            Country newCountry = new Country(columns);
+                            countries[newCountry.code] = newCountry;
                         }
                         break;
                     case "HEADER":
                         {
-                            header_table_data.Add(new HeaderFooterString(lines));
+                            header_table_data.Add(new HeaderFooterString(columns));
                             break;
                         }
                     case "FOOTER":
                         {
-                            footer_table_data.Add(new HeaderFooterString(lines));
+                            footer_table_data.Add(new HeaderFooterString(columns));
                             break;
                         }
                     case "IRANYITOSZAM":
                         {
-                            if (!Range_dict.ContainsKey(lines[0]))
+                            if (!Range_dict.ContainsKey(columns[0]))
                             {
-                                Range_dict[lines[0]] = new List<string>() { lines[1] };
+                                Range_dict[columns[0]] = new List<string>() { columns[1] };
                             }
                             else
                             {
-                                Range_dict[lines[0]].Add(lines[1]);
+                                Range_dict[columns[0]].Add(columns[1]);
                             }
                             break;
                         }
                 }
             }
-            return new SupplyTuple(date_sensitive_tests, date_insensitive_tests, extranotes, geno, allClubs, staught_country, siralt_tanacsok, maxKlubszam, creationDate, supplyFileLines, Range_dict, header_table_data, footer_table_data);
+            return new SupplyTuple(date_sensitive_tests, date_insensitive_tests, extranotes, geno, allClubs, countries, interpretations, maxKlubszam, creationDate, supplyFileLines, Range_dict, header_table_data, footer_table_data);
         }
 
         public static SupplyTuple ProcessSupply(bool magyar)
         {
             String beolvasSTR = "";
-            String kutyaallisSTR = "";
+            String decryptedSTR = "";
             bool successfulRead = false;
             
             try
             {
                 beolvasSTR = File.ReadAllText(supplyEtx); //ha olvashatatlan, akkor Raise -> 0
-                kutyaallisSTR = Encrypt.DecryptString(beolvasSTR, supplyJelszo);
+                decryptedSTR = Encrypt.DecryptString(beolvasSTR, supplyJelszo);
                 successfulRead = true;
             }
             catch
@@ -713,7 +713,7 @@ namespace VetLabUtils
                 }
                 try
                 {
-                    kutyaallisSTR = Encrypt.DecryptString(beolvasSTR, supplyJelszo);
+                    decryptedSTR = Encrypt.DecryptString(beolvasSTR, supplyJelszo);
                     successfulRead = true;
                     if (File.Exists(supplyEtx))
                     {
@@ -727,13 +727,13 @@ namespace VetLabUtils
                     //if both supply and back is corrupted, then can only be handled by wrting a new supply via login screen.
                 }
             }
-            SupplyTuple siralt = ProcessSupply(kutyaallisSTR);
+            SupplyTuple supply = ProcessSupply(decryptedSTR);
             if (!successfulRead)
             {
                 MessageBox.Show(magyar ? "Sajnos, végzetes hiba lépett fel. A kutyasupply.etx fájlt nem tudtuk betölteni. Kérjük, lépjen kapcsolatba munkatársainkkal, hogy gondoskodjanak a hiba kijavításáról.\r\n+36 30 000 0000 / info@lab.example"
                     : "Unfortunately, a fatal error occurred. We could not load the file kutyasupply.etx. Please, contact our team, so that we can solve the problem.\r\n+36 30 000 0000 / info@lab.example", magyar ? "Végzetes hiba" : "Fatal error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            return siralt;
+            return supply;
         }
     }
 }
