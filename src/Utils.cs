@@ -377,18 +377,18 @@ namespace VetLabUtils
                 sftp.ChangeDirectory("download");
                 IEnumerable<Renci.SshNet.Sftp.SftpFile> ls = sftp.ListDirectory(".");
                 string verziostringCURRENT = "0.0.0";
-                string verziostringCURRENT2 = "0.0.0"; //the other legacy compatibility reason
-                Renci.SshNet.Sftp.SftpFile verziostringDeletableGoofy = null;
+                string verziostringCURRENTstaff = "0.0.0"; //the other legacy compatibility reason
+                Renci.SshNet.Sftp.SftpFile deletableGoofyversionFile = null;
                 foreach (Renci.SshNet.Sftp.SftpFile fajl in ls)
                 {
                     if (fajl.Name.StartsWith("goofyversion"))
                     {
                         verziostringCURRENT = fajl.Name.Split('_')[1];
-                        verziostringCURRENT2 = fajl.Name.Split('_')[3];
-                        verziostringDeletableGoofy = fajl;
+                        verziostringCURRENTstaff = fajl.Name.Split('_')[3];
+                        deletableGoofyversionFile = fajl;
                     }
                 }
-                versiofileString = "goofyversion_" + verziostringCURRENT + "_staff_" + verziostringCURRENT2 + "_tests_" + datumbelyegzo; //for legacy reasons
+                versiofileString = "goofyversion_" + verziostringCURRENT + "_staff_" + verziostringCURRENTstaff + "_tests_" + datumbelyegzo; //for legacy reasons
                 File.Create(versiofileString).Dispose();
 
                 using (FileStream fs = new FileStream(versiofileString, FileMode.Open))
@@ -396,9 +396,9 @@ namespace VetLabUtils
                     sftp.UploadFile(fs, versiofileString, true);
                 }
                 //Forcing goofy to accept great new update process
-                if (verziostringDeletableGoofy != null && verziostringDeletableGoofy.Name != versiofileString)
+                if (deletableGoofyversionFile != null && deletableGoofyversionFile.Name != versiofileString)
                 {
-                    sftp.Delete(verziostringDeletableGoofy.Name);
+                    sftp.Delete(deletableGoofyversionFile.Name);
                 }
                 //supply upload
                 Renci.SshNet.Sftp.SftpFileAttributes supplyAttributes = sftp.GetAttributes(supplyEtxBase);
