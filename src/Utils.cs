@@ -253,10 +253,9 @@ namespace VetLabUtils
         public static string Encode(string text)
         {
             string txt = text;
-            string txt2 = text;
-            for (int i = 0; i < txt2.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                char me = txt2[i];
+                char me = text[i];
                 if (PrivateEncoder.ContainsKey(me.ToString()))
                 {
                     txt = txt.Replace(me.ToString(), "&X" + PrivateEncoder[me.ToString()] + "$");
