@@ -54,7 +54,7 @@ namespace VetLabUtils
         }
 
         //SQL management
-        public static string localAppData = Path.Combine(@Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelneNor");
+        public static string localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelneNor");
         public static string myDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Velnenor");
 
         //CREDENTIALS!
@@ -141,7 +141,6 @@ namespace VetLabUtils
             return Tuple.Create(vQRtag, versionCode);
         }
 
-        //in VetLabUtils:
         public static bool IsNewer(int[] l1, int[] l2)
         {
             return IsNewer(l1.ToList(), l2.ToList());
